@@ -36,25 +36,23 @@ namespace fileinfo.web.core.Tests
 
         private string _temp { get; }
         private string _root { get; }
-        private List<WebApplicationFactory<Program>> _factories { get; } = new List<WebApplicationFactory<Program>>();
+        private WebApplicationFactory<Program> _factory { get; set; }
 
-        private HttpClient NewClient(out WebApplicationFactory<Program> factory)
+        // xunit makes a new instance for each test, so each test gets one program on its own database
+        private HttpClient NewClient()
         {
             string database = Path.Combine( _temp, Guid.NewGuid() + ".db" );
 
-            factory = new WebApplicationFactory<Program>()
+            _factory = new WebApplicationFactory<Program>()
                 .WithWebHostBuilder( builder => builder.UseSetting( "ConnectionStrings:Default", "Data Source=" + database ) );
-            _factories.Add( factory );
-            return factory.CreateClient();
+            return _factory.CreateClient();
         }
-
-        private HttpClient NewClient() => NewClient( out _ );
 
         private static Task<HttpResponseMessage> Scan(HttpClient client, string path, bool next) =>
             client.PostAsJsonAsync( "/api/File/EnumerateCountAndSize", new { path, next } );
 
-        private static async Task<List<FileItem>> Report(HttpClient client, string sortBy) =>
-            await client.GetFromJsonAsync<List<FileItem>>( "/api/File/Report?sortBy=" + sortBy );
+        private static Task<List<FileItem>> Report(HttpClient client, string sortBy) =>
+            client.GetFromJsonAsync<List<FileItem>>( "/api/File/Report?sortBy=" + sortBy );
 
         private string Name(FileItem item) => Path.GetRelativePath( _root, item.FullName ).Replace( '\\', '/' );
 
@@ -100,8 +98,8 @@ namespace fileinfo.web.core.Tests
         [Fact]
         public async Task ScanInProgress_StatusIsChecking_AndScanAnswersConflict()
         {
-            HttpClient client = NewClient( out WebApplicationFactory<Program> factory );
-            string     flag   = Path.Combine( factory.Services.GetRequiredService<IWebHostEnvironment>().ContentRootPath,
+            HttpClient client = NewClient();
+            string     flag   = Path.Combine( _factory.Services.GetRequiredService<IWebHostEnvironment>().ContentRootPath,
                                               "Data", "fileinfochecking" );
 
             File.WriteAllText( flag, "" );
@@ -135,17 +133,17 @@ namespace fileinfo.web.core.Tests
         [Fact]
         public async Task RootPath_IsTheWwwRootOfTheContentRoot_ElseEmpty()
         {
-            HttpClient client = NewClient( out WebApplicationFactory<Program> factory );
+            HttpClient client = NewClient();
 
             Assert.Equal( "", await client.GetStringAsync( "/api/File/RootPath" ) );
 
-            factory.Services.GetRequiredService<IWebHostEnvironment>().ContentRootPath = @"h:\root\home\someone\www\site";
+            _factory.Services.GetRequiredService<IWebHostEnvironment>().ContentRootPath = @"h:\root\home\someone\www\site";
             Assert.Equal( @"h:\root\home\someone\www", await client.GetStringAsync( "/api/File/RootPath" ) );
         }
 
         public void Dispose()
         {
-            _factories.ForEach( x => x.Dispose() );
+            _factory?.Dispose();
             Directory.Delete( _temp, true );
         }
     }
