@@ -104,23 +104,31 @@ namespace fileinfo.web.core.Controllers
         {
 
 
-            if ( System.IO.File.Exists( _checkingPath ) )
+            FileStream fileStream;
+
+            try
+            {
+                // Create the checking file only where none exists, so that two scans can't both start
+                fileStream = new FileStream( _checkingPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096,
+                                             FileOptions.DeleteOnClose );
+            }
+            catch ( IOException )
             {
                 return Conflict();
             }
 
-            // Get already existing items in database
-            var existingItems = await _context.FileItems.ToListAsync();
-            
-            if ( action.Next )
+            using ( fileStream )
             {
-                _context.RemoveRange( existingItems);
-                await _context.SaveChangesAsync();
-                existingItems.Clear();
-            }
+                // Get already existing items in database
+                var existingItems = await _context.FileItems.ToListAsync();
 
-            using ( FileStream fileStream = System.IO.File.Create( _checkingPath, 4096, FileOptions.DeleteOnClose ) )
-            {
+                if ( action.Next )
+                {
+                    _context.RemoveRange( existingItems);
+                    await _context.SaveChangesAsync();
+                    existingItems.Clear();
+                }
+
                 // Get root directory information
                 DirectoryInfo rootDir = new DirectoryInfo( action.Path );
 
