@@ -57,13 +57,9 @@ namespace fileinfo.web.core.Controllers
             {
                 CheckStatus cf = await _context.CheckStatuses.OrderBy( x => x.Id ).FirstAsync();
                 double      total = cf.Percent;
-                double      c;
+                double      count = await _context.FileItems.CountAsync();
 
-                int cd = await _context.FileItems.CountAsync();
-
-                c = Convert.ToDouble( cd );
-
-                checkStatus.Percent = ( c / total ) * 100;
+                checkStatus.Percent = ( count / total ) * 100;
             }
 
 
