@@ -55,8 +55,8 @@ namespace fileinfo.web.core.Controllers
 
             if ( _context.CheckStatuses.Any() )
             {
-                CheckStatus cf = await _context.CheckStatuses.OrderBy( x => x.Id ).FirstAsync();
-                double      total = cf.Percent;
+                CheckStatus storedStatus = await _context.CheckStatuses.OrderBy( x => x.Id ).FirstAsync();
+                double      total = storedStatus.Percent;
                 double      count = await _context.FileItems.CountAsync();
 
                 checkStatus.Percent = ( count / total ) * 100;
@@ -145,9 +145,9 @@ namespace fileinfo.web.core.Controllers
 
                 if ( _context.CheckStatuses.Any() )
                 {
-                    CheckStatus cf = await _context.CheckStatuses.OrderBy( x => x.Id ).FirstAsync();
-                    cf.Percent                = total;
-                    _context.Entry( cf ).State = EntityState.Modified;
+                    CheckStatus storedStatus = await _context.CheckStatuses.OrderBy( x => x.Id ).FirstAsync();
+                    storedStatus.Percent                = total;
+                    _context.Entry( storedStatus ).State = EntityState.Modified;
                     await _context.SaveChangesAsync();
                 }
                 else
